@@ -108,7 +108,8 @@ namespace ModernUi
             IntPtr hdc = BeginPaint(Handle, out ps);
             try
             {
-                using (System.Drawing.BufferedGraphics bg = System.Drawing.BufferedGraphicsManager.Current.Allocate(hdc, ClientRectangle))
+                using (Graphics target = Graphics.FromHdc(hdc))
+                using (System.Drawing.BufferedGraphics bg = System.Drawing.BufferedGraphicsManager.Current.Allocate(target, ClientRectangle))
                 {
                     PaintBox(bg.Graphics);
                     bg.Render();

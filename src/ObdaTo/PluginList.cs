@@ -134,7 +134,7 @@ internal sealed class PluginList : ListBox
         return new Rectangle(bounds.X + Theme.S(14), bounds.Y + (bounds.Height - s) / 2, s, s);
     }
 
-    static bool Installable(PluginInfo p) { return p.Source != null && !string.IsNullOrEmpty(p.DownloadUrl); }
+    internal static bool Installable(PluginInfo p) { return p.Source != null && !string.IsNullOrEmpty(p.DownloadUrl); }
 
     protected override void OnMeasureItem(MeasureItemEventArgs e)
     {

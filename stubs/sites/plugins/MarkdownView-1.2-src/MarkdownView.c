@@ -1,0 +1,2 @@
+/* MarkdownView 1.2: stand-in source file. */
+int ListGetDetectString(char *s, int n) { return 0; }
