@@ -212,19 +212,24 @@ namespace ObdaTo
                 return;
             }
             tokenLabel.Text = L.T("Checking…", "Prüfe …");
-            GitHub.TokenInfo info = await Task.Run(() => GitHub.CheckToken(value));
-            string stored = info.State == "invalid" ? "" : GitHub.Protect(value);
-            if (stored.Length > 0)
-            {
-                settings.SetString("GithubToken", stored);
-                settings.Save();
-                GitHub.SetToken(value);
-            }
+            GitHub.TokenInfo info = await SaveTokenAsync(value);
             BuildOptions();
             tokenLabel.Text = info.State == "ok" ? L.F("Valid - {0} of {1} requests left", "Gültig - {0} von {1} Anfragen übrig", info.Remaining, info.Limit)
                 : info.State == "invalid" ? L.T("Refused by GitHub - not saved", "Von GitHub abgelehnt - nicht gespeichert")
-                : stored.Length == 0 ? L.T("Could not be stored encrypted - not saved", "Nicht verschlüsselt speicherbar - nicht gespeichert")
                 : L.T("Saved - GitHub could not be reached to check it", "Gespeichert - GitHub war zum Prüfen nicht erreichbar");
+        }
+
+        // Checks the token with GitHub and keeps it, encrypted, unless GitHub refused it.
+        internal async Task<GitHub.TokenInfo> SaveTokenAsync(string value)
+        {
+            GitHub.TokenInfo info = await Task.Run(() => GitHub.CheckToken(value));
+            string stored = info.State == "invalid" ? "" : GitHub.Protect(value);
+            // A refused token, or one that can't be stored encrypted, leaves the saved one alone.
+            if (stored.Length == 0) return info;
+            settings.SetString("GithubToken", stored);
+            settings.Save();
+            GitHub.SetToken(value);
+            return info;
         }
 
         void CleanUp()

@@ -162,7 +162,7 @@ namespace ObdaTo
         }
 
         // Downloads, checks and installs each plugin; returns how many failed.
-        async Task<int> InstallCore(List<PluginInfo> chosen, bool downloadOnly)
+        internal async Task<int> InstallCore(List<PluginInfo> chosen, bool downloadOnly)
         {
             SetBusy(true);
             int failed = 0;
@@ -322,21 +322,26 @@ namespace ObdaTo
                 if (d.ShowDialog(this) != DialogResult.OK) return;
                 value = d.Value;
             }
-            string spec = Sources.Parse(value, p);
-            if (spec == null)
-            {
+            if (!await UseSourceAsync(p, value))
                 MessageBox.Show(this, L.F("\"{0}\" is not a source ObdaTo understands.", "\"{0}\" ist keine Quelle, die ObdaTo versteht.", value),
                     "ObdaTo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
+        }
+
+        // Saves what the input names as the plugin's source and checks it again; false when the
+        // input names nothing.
+        internal async Task<bool> UseSourceAsync(PluginInfo p, string input)
+        {
+            string spec = Sources.Parse(input, p);
+            if (spec == null) return false;
             settings.SetString("Src." + p.Key, spec);
             settings.Remove("Miss." + p.Key);
             p.Source = spec;
             Saved();
-            await GuardAsync(() => CheckAsync(new[] { p }));
+            await CheckAsync(new[] { p });
+            return true;
         }
 
-        void ForgetSource(List<PluginInfo> sel)
+        internal void ForgetSource(List<PluginInfo> sel)
         {
             foreach (var p in sel)
             {
@@ -358,7 +363,7 @@ namespace ObdaTo
             }
         }
 
-        void Skip(List<PluginInfo> sel, bool on)
+        internal void Skip(List<PluginInfo> sel, bool on)
         {
             foreach (var p in sel.Where(x => x.OnlineVersion != null || !on))
             {
@@ -378,7 +383,7 @@ namespace ObdaTo
             Saved();
         }
 
-        void Ignore(List<PluginInfo> sel, bool on)
+        internal void Ignore(List<PluginInfo> sel, bool on)
         {
             foreach (var p in sel)
             {
@@ -392,7 +397,7 @@ namespace ObdaTo
         }
 
         // The online version counts as installed from now on, until a newer one appears.
-        void Mark(List<PluginInfo> sel)
+        internal void Mark(List<PluginInfo> sel)
         {
             foreach (var p in sel.Where(x => x.OnlineVersion != null))
             {

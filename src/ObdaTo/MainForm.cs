@@ -15,19 +15,19 @@ namespace ObdaTo
     /// </summary>
     internal sealed partial class MainForm : Form
     {
-        readonly Settings settings;
+        internal readonly Settings settings;
         TcInstall tc;
-        List<PluginInfo> plugins = new List<PluginInfo>();
+        internal List<PluginInfo> plugins = new List<PluginInfo>();
         readonly Dictionary<string, PluginGroup> groups = new Dictionary<string, PluginGroup>();
 
-        PluginList list;
-        SearchBox search;
-        SegmentedSwitch viewSwitch, modeSwitch;
+        internal PluginList list;
+        internal SearchBox search;
+        internal SegmentedSwitch viewSwitch, modeSwitch;
         SelectionHeader header;
         ModernButton checkButton, installButton, downloadButton, optionsButton, aboutButton;
         Label status;
         ModernProgress progress;
-        SidePanel options;
+        internal SidePanel options;
         ToolTip tips;
         ContextMenuStrip menu;
 
@@ -168,7 +168,7 @@ namespace ObdaTo
             BuildRows();
         }
 
-        void ToggleOptions()
+        internal void ToggleOptions()
         {
             bool open = !options.Visible;
             settings.SetBool("OptionsOpen", open);
@@ -331,7 +331,7 @@ namespace ObdaTo
         }
 
         // The header box: all when not all are picked, else none.
-        void SelectAll()
+        internal void SelectAll()
         {
             var installable = Shown.Where(PluginList.Installable).ToList();
             bool on = !installable.All(p => p.Selected);
