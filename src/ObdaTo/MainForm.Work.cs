@@ -442,6 +442,17 @@ namespace ObdaTo
                 Download = L.T("Download", "Herunterladen"),
                 ReleasePage = L.T("Release page", "Release-Seite"),
                 Restart = L.T("Restart now", "Jetzt neu starten"),
+                Checking = L.T("Checking for updates…", "Suche nach Updates …"),
+                UpToDate = L.T("Version {0} is the newest version.", "Version {0} ist die neueste Version."),
+                Available = L.T("Version {0} is available.", "Version {0} ist verfügbar."),
+                Downloading = L.T("Downloading version {0}…", "Lade Version {0} herunter …"),
+                Ready = L.T("Version {0} is downloaded. Restart to install it.", "Version {0} ist heruntergeladen. Zum Installieren neu starten."),
+                Error = L.T("Update failed: ", "Update fehlgeschlagen: "),
+                OpenFailed = L.T("Could not open the browser. The release page is {0}", "Der Browser ließ sich nicht öffnen. Die Release-Seite ist {0}"),
+                ReasonScoop = L.T("Installed with Scoop: update it with \"scoop update {0}\".", "Mit Scoop installiert: mit \"scoop update {0}\" aktualisieren."),
+                ReasonManaged = L.T("This installation is managed elsewhere; update it from the release page.", "Diese Installation wird anderswo verwaltet; von der Release-Seite aktualisieren."),
+                ReasonUnsigned = L.T("This release has no signed download; get it from the release page.", "Dieses Release hat keinen signierten Download; von der Release-Seite holen."),
+                ReasonReadonly = L.T("The program folder is not writable; get the new version from the release page.", "Der Programmordner ist nicht beschreibbar; die neue Version von der Release-Seite holen."),
             };
         }
 

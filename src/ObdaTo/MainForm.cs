@@ -127,7 +127,7 @@ namespace ObdaTo
             Controls.Add(bar);
 
             HighlightDownload();
-            if (options.Visible) BuildOptions();
+            if (settings.GetBool("OptionsOpen", false)) BuildOptions();
             ResumeLayout(true);
             SetBusy(busy);
             SetStatus(statusText);
@@ -142,7 +142,8 @@ namespace ObdaTo
             return b;
         }
 
-        // Right-aligned, in reading order: check, install, download, options, about.
+        // Buttons right-aligned in reading order: check, install, download, options, about; the
+        // search box takes what room is left beside the switches.
         void PlaceBarButtons(Panel bar)
         {
             int x = bar.ClientSize.Width;
@@ -152,6 +153,9 @@ namespace ObdaTo
                 b.Left = x;
                 x -= Theme.S(8);
             }
+            search.Width = Math.Max(Theme.S(120), Math.Min(Theme.S(240), x - Theme.S(28) - viewSwitch.Width - modeSwitch.Width));
+            viewSwitch.Left = search.Right + Theme.S(12);
+            modeSwitch.Left = viewSwitch.Right + Theme.S(12);
         }
 
         void HighlightDownload()
@@ -170,7 +174,7 @@ namespace ObdaTo
 
         internal void ToggleOptions()
         {
-            bool open = !options.Visible;
+            bool open = !settings.GetBool("OptionsOpen", false);
             settings.SetBool("OptionsOpen", open);
             settings.Save();
             if (open) BuildOptions();
