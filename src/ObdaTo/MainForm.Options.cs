@@ -15,6 +15,8 @@ namespace ObdaTo
 
         void BuildOptions()
         {
+            // Rebuilt in place, so the panel keeps its scroll position.
+            Point scroll = options.AutoScrollPosition;
             options.SuspendLayout();
             foreach (Control c in options.Controls.Cast<Control>().ToList()) c.Dispose();
             options.Controls.Clear();
@@ -90,10 +92,16 @@ namespace ObdaTo
             clean.Click += delegate { Guard(CleanUp); };
             Buttons(card, 0, clean);
             options.ResumeLayout(true);
+            options.AutoScrollPosition = new Point(-scroll.X, -scroll.Y);
         }
 
         void Rebuild()
         {
+            // The update texts are taken at creation; a controller with nothing under way is
+            // made again in the new language.
+            if (updates != null && updates.Status != SelfUpdate.UpdateController.State.Downloading
+                && updates.Status != SelfUpdate.UpdateController.State.Ready)
+                updates = null;
             BuildUi();
             foreach (var g in groups.Values) g.Title = GroupTitle(g.Type);
             BuildRows();
@@ -214,7 +222,7 @@ namespace ObdaTo
             tokenLabel.Text = L.T("Checking…", "Prüfe …");
             GitHub.TokenInfo info = await SaveTokenAsync(value);
             BuildOptions();
-            tokenLabel.Text = info.State == "ok" ? L.F("Valid - {0} of {1} requests left", "Gültig - {0} von {1} Anfragen übrig", info.Remaining, info.Limit)
+            tokenLabel.Text = info.State == "ok" ? L.F("Valid, {0} of {1} left", "Gültig, {0} von {1} übrig", info.Remaining, info.Limit)
                 : info.State == "invalid" ? L.T("Refused by GitHub - not saved", "Von GitHub abgelehnt - nicht gespeichert")
                 : L.T("Saved - GitHub could not be reached to check it", "Gespeichert - GitHub war zum Prüfen nicht erreichbar");
         }

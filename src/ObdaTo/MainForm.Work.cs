@@ -286,7 +286,7 @@ namespace ObdaTo
             Item(L.T("Open plugin page", "Plugin-Seite öffnen"), one && p.PageUrl != null, () => Open(p.PageUrl));
             Item(L.T("Find a download", "Download suchen"), one,
                 () => Open("https://duckduckgo.com/?q=" + Uri.EscapeDataString(p.Name + " " + p.PrimaryType + " plugin")));
-            Item(L.T("Open plugin folder", "Plugin-Ordner öffnen"), one, () => TcWindow.Open(p.Dir));
+            Item(L.T("Open plugin folder", "Plugin-Ordner öffnen"), one, () => Open(p.Dir, () => TcWindow.Open(p.Dir)));
             menu.Items.Add(new ToolStripSeparator());
             bool skipped = sel.All(x => x.IsSkipped);
             Item(skipped ? L.T("Stop skipping this version", "Version nicht mehr überspringen") : L.T("Skip this version", "Diese Version überspringen"),
@@ -353,9 +353,14 @@ namespace ObdaTo
             Saved();
         }
 
-        void Open(string target)
+        // Hands target to the system's opener, or to start when given; a failure is only reported.
+        void Open(string target, Action start = null)
         {
-            try { Process.Start(target); }
+            try
+            {
+                if (start != null) start();
+                else Process.Start(target);
+            }
             catch (Exception ex)
             {
                 MessageBox.Show(this, L.F("Could not open {0}: {1}", "{0} ließ sich nicht öffnen: {1}", target, ex.Message),

@@ -53,8 +53,8 @@ namespace ObdaTo
             MinimumSize = new Size(Theme.S(1000), Theme.S(420));
             KeyPreview = true;
             RestoreWindow();
-            BuildUi();
             LoadPlugins();
+            BuildUi();
         }
 
         // Bumped whenever Sources/TcNet/Ghisler learn to find more plugins.
