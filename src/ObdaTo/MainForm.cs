@@ -41,24 +41,24 @@ namespace ObdaTo
             GitHub.SetToken(GitHub.Unprotect(settings.GetString("GithubToken", "")));
             SelfUpdate.Updater.ApiToken = () => GitHub.ActiveToken;
             // A newer resolver may find what an older one missed, so its misses are forgotten.
-            if (settings.GetString("ResolverGen", "") != ResolverGeneration)
+            int generation;
+            if (!int.TryParse(settings.GetString("ResolverGen", ""), out generation) || generation < ResolverGeneration)
             {
                 settings.RemovePrefix("Miss.");
-                settings.SetString("ResolverGen", ResolverGeneration);
+                settings.SetString("ResolverGen", ResolverGeneration.ToString());
             }
 
             Text = "ObdaTo";
             AutoScaleMode = AutoScaleMode.None;
             Font = Theme.Body;
             MinimumSize = new Size(Theme.S(1000), Theme.S(420));
-            KeyPreview = true;
             RestoreWindow();
             LoadPlugins();
             BuildUi();
         }
 
         // Bumped whenever Sources/TcNet/Ghisler learn to find more plugins.
-        const string ResolverGeneration = "1";
+        const int ResolverGeneration = 1;
 
         // ---------------------------------------------------------------- layout
 
