@@ -102,9 +102,8 @@ namespace ObdaTo
             if (updates != null && updates.Status != SelfUpdate.UpdateController.State.Downloading
                 && updates.Status != SelfUpdate.UpdateController.State.Ready)
                 updates = null;
-            BuildUi();
             foreach (var g in groups.Values) g.Title = GroupTitle(g.Type);
-            BuildRows();
+            BuildUi();
         }
 
         // A heading and a card of rows 44 high below it.
@@ -132,9 +131,11 @@ namespace ObdaTo
         static void Row(Card card, int row, string caption, Control control)
         {
             Caption(card, row, caption, Theme.S(120));
-            int left = Theme.S(140);
-            control.Width = Math.Min(control is SegmentedSwitch ? control.Width : int.MaxValue, card.Width - left - Theme.S(16));
-            control.Location = new Point(control is SegmentedSwitch ? card.Width - Theme.S(16) - control.Width : left,
+            // A switch keeps its own width (within the room) and sits at the right edge.
+            bool own = control is SegmentedSwitch;
+            int left = Theme.S(140), room = card.Width - left - Theme.S(16);
+            control.Width = own ? Math.Min(control.Width, room) : room;
+            control.Location = new Point(own ? left + room - control.Width : left,
                 Theme.S(44) * row + (Theme.S(44) - control.Height) / 2);
             card.Controls.Add(control);
         }

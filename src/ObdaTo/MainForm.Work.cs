@@ -170,7 +170,8 @@ namespace ObdaTo
             {
                 bool own = settings.GetBool("OwnBitness", false), onlyExisting = settings.GetBool("OnlyExisting", false);
                 bool keepZip = settings.GetBool("KeepZip", false);
-                bool host64 = Bitness.IsHost64(tc);
+                // Only the bitness filter needs the host's bitness, and telling it looks at processes.
+                bool host64 = own && Bitness.IsHost64(tc);
                 string keepDir = DownloadFolder();
                 progress.Style = ProgressBarStyle.Continuous;
                 for (int i = 0; i < chosen.Count; i++)
