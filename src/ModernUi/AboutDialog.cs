@@ -58,7 +58,7 @@ namespace ModernUi
             if (icon != null)
             {
                 PictureBox box = new PictureBox();
-                box.Image = new Icon(icon, Theme.S(48), Theme.S(48)).ToBitmap();
+                using (Icon sized = new Icon(icon, Theme.S(48), Theme.S(48))) box.Image = sized.ToBitmap();
                 box.SizeMode = PictureBoxSizeMode.Zoom;
                 box.Bounds = new Rectangle(margin, y, Theme.S(48), Theme.S(48));
                 Controls.Add(box);

@@ -18,6 +18,8 @@ namespace ModernUi
         public ToggleSwitch()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // A quick second click flips again instead of becoming a double-click.
+            SetStyle(ControlStyles.StandardDoubleClick, false);
             Size = new Size(Theme.S(44), Theme.S(24));
             Cursor = Cursors.Hand;
             TabStop = true;
@@ -170,6 +172,8 @@ namespace ModernUi
         public ModernCheckBox()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // A quick second click flips again instead of becoming a double-click.
+            SetStyle(ControlStyles.StandardDoubleClick, false);
             Font = ModernUi.Theme.Body;
             Height = Theme.S(24);
             Cursor = Cursors.Hand;

@@ -139,8 +139,8 @@ namespace ObdaTo
                         return r;
                     }
                 }
-                // Otherwise the page may still carry its own archive link.
-                r.DownloadUrl = ArchiveOnPage(e.Url, e.Name);
+                // Otherwise the page may still carry its own archive link; else the index link stays.
+                r.DownloadUrl = ArchiveOnPage(e.Url, e.Name) ?? e.Url;
             }
             return r;
         }

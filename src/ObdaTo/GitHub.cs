@@ -92,9 +92,9 @@ namespace ObdaTo
                     using (StreamReader stream = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     {
                         string body = stream.ReadToEnd();
-                        // Only a request that actually carried the token can confirm it; an
-                        // anonymous success leaves the state alone.
-                        if (useToken.Length > 0)
+                        // Only a request that actually carried the current token can confirm it;
+                        // an anonymous success leaves the state alone.
+                        if (useToken.Length > 0 && useToken == token)
                             tokenState = "ok";
                         return body;
                     }
@@ -112,12 +112,16 @@ namespace ObdaTo
                         (resp.StatusCode == HttpStatusCode.Unauthorized ||
                          (resp.StatusCode == HttpStatusCode.Forbidden && !OutOfRequests(resp))))
                     {
-                        tokenState = "invalid";
+                        // A token replaced meanwhile through SetToken keeps its fresh state.
+                        if (useToken == token) tokenState = "invalid";
                         useToken = "";
                         continue;
                     }
                     if (resp.StatusCode == HttpStatusCode.NotFound || resp.StatusCode == HttpStatusCode.Gone)
+                    {
+                        resp.Close();                 // frees the pooled connection
                         return null;
+                    }
                     // A 403 reaching this point is either a rate limit or an anonymous refusal.
                     if (resp.StatusCode == HttpStatusCode.Forbidden || resp.StatusCode == (HttpStatusCode)429)
                         throw new InvalidOperationException("GitHub rate limit reached");

@@ -28,6 +28,8 @@ namespace ObdaTo
             req.Method = "HEAD";
             using (var resp = (HttpWebResponse)req.GetResponse())
             {
+                // LastModified gives the current time when the header is missing.
+                if (string.IsNullOrEmpty(resp.Headers[HttpResponseHeader.LastModified])) return null;
                 var s = resp.LastModified;
                 // Dates before 1981 or more than a day ahead count as absent.
                 return (s.Year > 1980 && s <= DateTime.Now.AddDays(1)) ? (DateTime?)s : null;
@@ -305,6 +307,7 @@ namespace ObdaTo
         {
             foreach (var name in new[] { "TOTALCMD64", "TOTALCMD" })
                 foreach (var p in Process.GetProcessesByName(name))
+                using (p)
                     try
                     {
                         string dir = Path.GetDirectoryName(p.MainModule.FileName).TrimEnd('\\');

@@ -182,12 +182,13 @@ namespace ObdaTo
             string sys = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
             // "tc" falls back to the system UI language when Commander's language can't be told.
             if (w == "tc") { w = TcCode(); if (w.Length == 0) w = sys; }
-            LangInfo hit = Find(w) ?? Find(sys);
+            // English is built in, so wanting it never falls back to the system language.
+            LangInfo hit = Find(w) ?? (w == "en" ? null : Find(sys));
 
             var strings = new Dictionary<string, string>();
-            // The wanted code when something was found, else the system one; replaced by the
-            // file's own code once it parses.
-            string newCode = w.Length > 0 && hit != null ? w : sys;
+            // The wanted code when something was found or it is English, else the system one;
+            // replaced by the file's own code once it parses.
+            string newCode = w.Length > 0 && (hit != null || w == "en") ? w : sys;
             if (hit != null)
             {
                 try

@@ -74,6 +74,7 @@ namespace ObdaTo
             // read wins.
             foreach (string name in names)
                 foreach (Process p in Process.GetProcessesByName(name))
+                using (p)
                     try { if (exe == null) exe = p.MainModule.FileName; }
                     catch { /* access denied - try another instance */ }
 

@@ -26,6 +26,8 @@ namespace ObdaTo
             // Focus changes in the inner TextBox repaint this control to switch the underline.
             Box.GotFocus += delegate { Invalidate(); };
             Box.LostFocus += delegate { Invalidate(); };
+            // The clear glyph follows the text.
+            Box.TextChanged += delegate { Invalidate(); };
             // The message needs a window handle, so it is sent on each handle creation.
             Box.HandleCreated += delegate { SendMessage(Box.Handle, EM_SETCUEBANNER, new IntPtr(1), hint); };
             Controls.Add(Box);

@@ -26,6 +26,8 @@ namespace ObdaTo
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable
                 | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // A quick second click toggles again instead of becoming a double-click.
+            SetStyle(ControlStyles.StandardDoubleClick, false);
             Font = ModernUi.Theme.Small;
             Cursor = Cursors.Hand;
             TabStop = true;

@@ -67,6 +67,7 @@ namespace ObdaTo
             // A running TC from this install is the strongest answer.
             foreach (string name in new string[] { "TOTALCMD64", "TOTALCMD" })
                 foreach (Process pr in Process.GetProcessesByName(name))
+                using (pr)
                 {
                     try
                     {

@@ -102,7 +102,8 @@ namespace ObdaTo
             if (m.Success) return m.Groups[1].Value.ToLowerInvariant() + ":" + m.Groups[2].Value.Trim();
 
             // URL forms are checked before the bare forms, since links also contain "/".
-            m = Regex.Match(input, @"totalcmd\.net/plugins/([^/?#\s]+)", RegexOptions.IgnoreCase);
+            // A page extension is dropped: "totalcmd.net/plugins/x.html" becomes "tcnet:x".
+            m = Regex.Match(input, @"totalcmd\.net/plugins/([^/?#\s]+?)(?:\.html?)?(?:[/?#\s]|$)", RegexOptions.IgnoreCase);
             if (m.Success) return "tcnet:" + m.Groups[1].Value;
 
             // A trailing ".git" is dropped: "github.com/o/r.git" becomes "github:o/r".

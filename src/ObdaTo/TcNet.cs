@@ -67,7 +67,10 @@ namespace ObdaTo
                 // exception is rethrown.
                 if (hr != null && (hr.StatusCode == HttpStatusCode.NotFound
                                 || hr.StatusCode == HttpStatusCode.Gone))
+                {
+                    hr.Close();                       // frees the pooled connection
                     return null;
+                }
                 throw;
             }
         }

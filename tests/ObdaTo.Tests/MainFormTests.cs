@@ -61,7 +61,12 @@ namespace ObdaTo.Tests
                 using (var f = Form())
                 {
                     Assert.DoesNotContain("ZstdPack", Rows(f));
+                    // Typing repaints the box, so its clear glyph shows.
+                    f.Show();
+                    bool repainted = false;
+                    f.search.Invalidated += delegate { repainted = true; };
                     f.search.Box.Text = "zstd";
+                    Assert.True(repainted);
                     Assert.Equal(new[] { "[wcx 1]", "ZstdPack" }, Rows(f));
                     f.search.Box.Text = "";
                     Assert.Equal(AllRows.Take(7).Concat(new[] { "[wcx 2]", "[wfx 2]", "FtpLink", "Registry" }), Rows(f));
@@ -152,6 +157,8 @@ namespace ObdaTo.Tests
                 f.settings.SetString("Ver.imageviewer", "2.3|1");
                 Pump(f.CheckAsync(iv));
                 Assert.True(iv[0].State == PluginState.Update && iv[0].ArchiveNewer);
+                // A server that sends no Last-Modified gives no archive date.
+                Assert.Null(Installer.ArchiveDate("https://totalcmd.net/plugins/imageviewer"));
             }
         }
 

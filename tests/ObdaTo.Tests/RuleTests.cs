@@ -54,9 +54,9 @@ namespace ObdaTo.Tests
         public void SourceInputIsParsedToASpecOrRefused()
         {
             var p = new PluginInfo { Name = "FileDate" };
-            Assert.Equal(new[] { "tcnet:imageviewer", "github:o/r", "github:o/r", "ghisler:FileDate", "github:o/r", "tcnet:name", "github:a/b" },
+            Assert.Equal(new[] { "tcnet:imageviewer", "github:o/r", "github:o/r", "ghisler:FileDate", "github:o/r", "tcnet:name", "github:a/b", "tcnet:imageviewer" },
                 new[] { "https://totalcmd.net/plugins/imageviewer", "https://github.com/o/r.git", "github.com/o/r/releases/latest",
-                    "https://www.ghisler.com/plugins.htm", "o/r", "name", "GitHub: a/b" }.Select(i => Sources.Parse(i, p)));
+                    "https://www.ghisler.com/plugins.htm", "o/r", "name", "GitHub: a/b", "https://totalcmd.net/plugins/imageviewer.html" }.Select(i => Sources.Parse(i, p)));
             Assert.All(new[] { "a b c", "a/b/c", "", null }, i => Assert.Null(Sources.Parse(i, p)));
         }
 
@@ -72,6 +72,8 @@ namespace ObdaTo.Tests
                 Assert.Equal("ghisler:FileDate", Sources.Resolve(p("FileDate"), null, "ghisler", null).Source);
                 Assert.False(Sources.Resolve(p("ImageViewer"), null, "ghisler", null).Found);
                 Assert.False(Sources.Resolve(p("FileDate"), null, "tcnet", null).Found);
+                // An index link to a page that has no archive link stays the download.
+                Assert.Equal("https://totalcmd.net/plugins/nosuch", Ghisler.ToResult(new GhislerEntry { Name = "X", Url = "https://totalcmd.net/plugins/nosuch" }, null).DownloadUrl);
             }
         }
 
