@@ -155,7 +155,7 @@ namespace ModernUi
             // before it.
             Rectangle chevron = new Rectangle(Width - caret, 0, caret - Theme.S(4), Height);
             if (Theme.IconsSmall != null)
-                Theme.DrawGlyph(g, "\uE70D", Theme.IconsSmall, chevron, theme.SubText);
+                Theme.DrawGlyph(g, Glyphs.ChevronDown, Theme.IconsSmall, chevron, theme.SubText);
             else
                 TextRenderer.DrawText(g, "▾", Font, chevron, theme.SubText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }

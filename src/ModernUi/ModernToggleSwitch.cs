@@ -275,7 +275,7 @@ namespace ModernUi
                         g.FillPath(brush, path);
                     // Without the icon font a checked box is drawn as a plain filled square.
                     if (Theme.IconsSmall != null)
-                        Theme.DrawGlyph(g, "\uE73E", Theme.IconsSmall, Rectangle.Round(rect), theme.AccentText);
+                        Theme.DrawGlyph(g, Glyphs.Check, Theme.IconsSmall, Rectangle.Round(rect), theme.AccentText);
                 }
                 else
                 {

@@ -92,7 +92,7 @@ namespace ObdaTo
                     if (Stage == 2)
                     {
                         if (ModernUi.Theme.IconsSmall != null)
-                            ModernUi.Theme.DrawGlyph(g, "\uE73E", ModernUi.Theme.IconsSmall, box, t.AccentText);
+                            ModernUi.Theme.DrawGlyph(g, ModernUi.Glyphs.Check, ModernUi.Theme.IconsSmall, box, t.AccentText);
                         else
                             TextRenderer.DrawText(g, "✓", ModernUi.Theme.Small, box, t.AccentText, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                     }
@@ -109,9 +109,9 @@ namespace ObdaTo
                 using (var pen = new Pen(t.Accent)) g.DrawRectangle(pen, box.X - 3, box.Y - 3, box.Width + 5, box.Height + 5);
             // Text and the 1px separator are drawn without antialiasing.
             g.SmoothingMode = SmoothingMode.None;
-            // The column's left edge is content width minus margin S(12), column S(210), gap S(8)
+            // The column's left edge is content width minus margin S(12), column S(RightW), gap S(8)
             // and DateW. At 100% with width 700, that is 470 - DateW.
-            int versionLeft = (ContentWidth != null ? ContentWidth() : Width) - ModernUi.Theme.S(12) - ModernUi.Theme.S(210) - ModernUi.Theme.S(8) - ModernUi.Theme.S(PluginList.DateW);
+            int versionLeft = (ContentWidth != null ? ContentWidth() : Width) - ModernUi.Theme.S(12) - ModernUi.Theme.S(PluginList.RightW) - ModernUi.Theme.S(8) - ModernUi.Theme.S(PluginList.DateW);
             TextRenderer.DrawText(g, L.T("Last update", "Letztes Update"), ModernUi.Theme.Small,
                 new Rectangle(versionLeft, 0, ModernUi.Theme.S(PluginList.DateW), Height), t.SubText,
                 TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
