@@ -158,15 +158,15 @@ namespace ObdaTo
             catch { }
 
             available = new List<LangInfo>();
-            foreach (var de in found)
+            foreach (var kv in found)
             {
-                if (de.Key == "template") continue;
-                try { using (var r = Open(de.Value)) Parse(r, de.Value, null); }
+                if (kv.Key == "template") continue;
+                try { using (var r = Open(kv.Value)) Parse(r, kv.Value, null); }
                 catch { continue; }
                 // Code and Name fall back to the stem.
-                if (string.IsNullOrEmpty(de.Value.Code)) de.Value.Code = de.Key;
-                if (string.IsNullOrEmpty(de.Value.Name)) de.Value.Name = de.Key;
-                available.Add(de.Value);
+                if (string.IsNullOrEmpty(kv.Value.Code)) kv.Value.Code = kv.Key;
+                if (string.IsNullOrEmpty(kv.Value.Name)) kv.Value.Name = kv.Key;
+                available.Add(kv.Value);
             }
             available.Sort((a, b) => string.Compare(a.Stem, b.Stem, StringComparison.OrdinalIgnoreCase));
         }

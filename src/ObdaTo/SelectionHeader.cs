@@ -109,16 +109,16 @@ namespace ObdaTo
                 using (var pen = new Pen(t.Accent)) g.DrawRectangle(pen, box.X - 3, box.Y - 3, box.Width + 5, box.Height + 5);
             // Text and the 1px separator are drawn without antialiasing.
             g.SmoothingMode = SmoothingMode.None;
-            // The column's left edge is content width minus margin S(12), column S(RightW), gap S(8)
-            // and DateW. At 100% with width 700, that is 470 - DateW.
-            int versionLeft = (ContentWidth != null ? ContentWidth() : Width) - ModernUi.Theme.S(12) - ModernUi.Theme.S(PluginList.RightW) - ModernUi.Theme.S(8) - ModernUi.Theme.S(PluginList.DateW);
+            // The date column's left edge is content width minus margin S(12), the version column
+            // S(RightW), gap S(8) and DateW. At 100% with width 700, that is 470 - DateW.
+            int dateLeft = (ContentWidth != null ? ContentWidth() : Width) - ModernUi.Theme.S(12) - ModernUi.Theme.S(PluginList.RightW) - ModernUi.Theme.S(8) - ModernUi.Theme.S(PluginList.DateW);
             TextRenderer.DrawText(g, L.T("Last update", "Letztes Update"), ModernUi.Theme.Small,
-                new Rectangle(versionLeft, 0, ModernUi.Theme.S(PluginList.DateW), Height), t.SubText,
+                new Rectangle(dateLeft, 0, ModernUi.Theme.S(PluginList.DateW), Height), t.SubText,
                 TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             // The hint starts right of the check box and ends S(8) before the date column. Its
             // width is clamped at 0 when space runs out.
             TextRenderer.DrawText(g, Hint, ModernUi.Theme.Small,
-                new Rectangle(ModernUi.Theme.S(46), 0, Math.Max(0, versionLeft - ModernUi.Theme.S(46) - ModernUi.Theme.S(8)), Height), t.SubText,
+                new Rectangle(ModernUi.Theme.S(46), 0, Math.Max(0, dateLeft - ModernUi.Theme.S(46) - ModernUi.Theme.S(8)), Height), t.SubText,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             using (var pen = new Pen(t.CardBorder)) g.DrawLine(pen, ModernUi.Theme.S(12), Height - 1, Width - ModernUi.Theme.S(12), Height - 1);
         }

@@ -295,7 +295,7 @@ namespace ObdaTo
                 || flatKey.StartsWith("Mark.", StringComparison.OrdinalIgnoreCase))
                 return v == "1" ? "true" : "false";
 
-            long still;
+            long number;
             int window;
             // A sign is allowed here, so geometry like -8 is written as a number; text that does
             // not parse falls through to a quoted string.
@@ -306,7 +306,7 @@ namespace ObdaTo
             // NumberStyles.None accepts digits only, so a sign or spaces turn the value into a
             // quoted string.
             if (Numbers.Contains(flatKey) || flatKey.StartsWith("Miss.", StringComparison.OrdinalIgnoreCase))
-                if (long.TryParse(v, NumberStyles.None, CultureInfo.InvariantCulture, out still))
+                if (long.TryParse(v, NumberStyles.None, CultureInfo.InvariantCulture, out number))
                     return v;
 
             return Quote(v);
