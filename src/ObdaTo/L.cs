@@ -129,7 +129,7 @@ namespace ObdaTo
         private static TextReader Open(LangInfo li)
         {
             return li.File != null
-                ? (TextReader)new StreamReader(li.File, Encoding.UTF8)
+                ? new StreamReader(li.File, Encoding.UTF8)
                 : new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(li.Resource),
                                    Encoding.UTF8);
         }

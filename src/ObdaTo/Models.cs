@@ -9,10 +9,6 @@ using Microsoft.VisualBasic;
 
 namespace ObdaTo
 {
-    // ========================================================================
-    // models and small primitives
-    // ========================================================================
-
     internal class PluginInfo
     {
         public string Name;
@@ -81,8 +77,7 @@ namespace ObdaTo
             if (!m.Success) return null;
             // Each separator becomes a dot, with its spaces removed, e.g. "Version 2 , 10 beta"
             // gives "2.10".
-            string v = Regex.Replace(m.Value, @"\s*[.,]\s*", ".");
-            return v;
+            return Regex.Replace(m.Value, @"\s*[.,]\s*", ".");
         }
         static long[] Parts(string v) {
             string[] p = v.Split('.');
@@ -102,8 +97,7 @@ namespace ObdaTo
             return p.Take(n).ToArray();
         }
         static string Rest(long[] p) {
-            string r = string.Concat(p.Skip(1).Select(n => n.ToString(CultureInfo.InvariantCulture))).TrimStart('0');
-            return r;
+            return string.Concat(p.Skip(1).Select(n => n.ToString(CultureInfo.InvariantCulture))).TrimStart('0');
         }
         // positive: a is later, negative: b is later, 0: the same
         public static int Compare(string a, string b) {
