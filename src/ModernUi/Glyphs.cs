@@ -5,10 +5,6 @@ namespace ModernUi
     {
         public const string Check = "\uE73E";
         public const string ChevronDown = "\uE70D";
-        public const string Refresh = "\uE72C";
-        public const string Download = "\uE896";
-        public const string Settings = "\uE713";
-        public const string Info = "\uE946";
         public const string Sun = "\uE706";
         public const string Moon = "\uE708";
         public const string GroupList = "\uF168";
